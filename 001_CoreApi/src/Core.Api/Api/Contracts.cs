@@ -1,0 +1,5 @@
+using Core.Domain.Products;
+
+namespace Core.Api;
+
+public sealed record SqlValidationRequest(string Sql);

@@ -1,0 +1,6 @@
+using Core.Api;
+using Core.Domain.Products;
+
+internal sealed record ProductLookupFallbackResult(
+    ProductCandidate? Product,
+    string? ErrorMessage);
