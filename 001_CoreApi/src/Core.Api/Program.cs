@@ -586,7 +586,7 @@ app.MapPost("/api/products/register", async (HttpContext context, ProductRegistr
             "/api/local/gestores/products/register",
             JsonSerializer.SerializeToElement(payloadOptions),
             payloadOptions.GestoresCompanyCnpj,
-            payloadOptions.GestoresBranch == 0 ? null : payloadOptions.GestoresBranch,
+            payloadOptions.Branch == 0 ? null : payloadOptions.Branch,
             cancellationToken);
         if (jobResult.Result is null)
         {
@@ -664,7 +664,7 @@ app.MapPost("/api/imports/csv/preview", async (HttpContext context, IFormFile fi
     }
 
     await using var stream = file.OpenReadStream();
-    var preview = service.Preview(stream);
+    var preview = service.PreviewProducts(stream);
     return Results.Ok(preview);
 }).DisableAntiforgery();
 

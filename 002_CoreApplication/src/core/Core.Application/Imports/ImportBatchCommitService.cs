@@ -50,7 +50,7 @@ public sealed class ImportBatchCommitService
             };
         }
 
-        var settings = await _settingsStore.GetAsync(cancellationToken);
+        var settings = await _settingsStore.GetCoreAsync(cancellationToken);
         var batch = await _store.GetAsync(batchId, cancellationToken)
             ?? throw new InvalidOperationException("Lote de importacao nao encontrado.");
 
@@ -120,7 +120,7 @@ public sealed class ImportBatchCommitService
             throw new InvalidOperationException("O CORE nao importa mais pessoas ou financeiro.");
         }
 
-        var settings = await _settingsStore.GetAsync(cancellationToken);
+        var settings = await _settingsStore.GetCoreAsync(cancellationToken);
         var operationalBranch = branch == 0 ? settings.Gestores.Branch : branch;
         var blockers = new List<string>();
         var warnings = new List<string>();

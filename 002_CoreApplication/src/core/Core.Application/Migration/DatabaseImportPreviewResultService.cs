@@ -169,7 +169,7 @@ public sealed class DatabaseImportPreviewResultService
         return issues;
     }
 
-    private static object BuildPreview(
+    internal static object BuildPreview(
         string kind,
         object? mappingSchema,
         IReadOnlyList<IReadOnlyDictionary<string, JsonElement>> rows,
@@ -349,7 +349,7 @@ public sealed class DatabaseImportPreviewResultService
         return new ProductPackageCsvImportPreview(packages.Count + issues.Count, packages, issues);
     }
 
-    private static (int TotalRows, int ValidRows, int ErrorRows) CountRows(object preview) => preview switch
+    internal static (int TotalRows, int ValidRows, int ErrorRows) CountRows(object preview) => preview switch
     {
         CsvImportPreview p => (p.TotalRows, p.Products.Count, p.Issues.Count),
         PersonCsvImportPreview p => (p.TotalRows, p.People.Count, p.Issues.Count),

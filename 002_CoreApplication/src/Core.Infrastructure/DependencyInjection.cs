@@ -1,0 +1,18 @@
+using Core.Application.Abstractions;
+using Core.Infrastructure.Persistence;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Core.Infrastructure;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection AddCoreInfrastructure(this IServiceCollection services)
+    {
+        services.AddHttpClient();
+        services.AddSingleton<CoreDataPath>();
+        services.AddSingleton<ICoreSettingsStore, JsonCoreSettingsStore>();
+        services.AddSingleton<IImportBatchStore, JsonImportBatchStore>();
+        services.AddSingleton<ISefazGtinCertificateStore, FileSefazGtinCertificateStore>();
+        return services;
+    }
+}
