@@ -4,5 +4,6 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
+Stubs.MixFiscalStub.Map(app);
 
 app.Run();
