@@ -1,4 +1,5 @@
 using Core.Application.Abstractions;
+using Core.Infrastructure.Gestores;
 using Core.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -13,6 +14,9 @@ public static class DependencyInjection
         services.AddSingleton<ICoreSettingsStore, JsonCoreSettingsStore>();
         services.AddSingleton<IImportBatchStore, JsonImportBatchStore>();
         services.AddSingleton<ISefazGtinCertificateStore, FileSefazGtinCertificateStore>();
+        services.AddSingleton<IGestoresSequenceService, GestoresSequenceService>();
+        services.AddSingleton<IGestoresProductRepository, GestoresProductRepository>();
+        services.AddSingleton<IGestoresImportRepository, GestoresImportRepository>();
         return services;
     }
 }
