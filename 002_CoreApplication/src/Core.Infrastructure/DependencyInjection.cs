@@ -1,4 +1,5 @@
 using Core.Application.Abstractions;
+using Core.Infrastructure.Gestores;
 using Core.Infrastructure.MixFiscal;
 using Core.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,6 +16,9 @@ public static class DependencyInjection
         services.AddSingleton<IImportBatchStore, JsonImportBatchStore>();
         services.AddSingleton<ISefazGtinCertificateStore, FileSefazGtinCertificateStore>();
         services.AddSingleton<IMixFiscalConsultaClient, MixFiscalConsultaClient>();
+        services.AddSingleton<IGestoresSequenceService, GestoresSequenceService>();
+        services.AddSingleton<IGestoresProductRepository, GestoresProductRepository>();
+        services.AddSingleton<IGestoresImportRepository, GestoresImportRepository>();
         return services;
     }
 }
