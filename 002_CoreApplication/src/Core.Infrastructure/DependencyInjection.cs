@@ -1,4 +1,5 @@
 using Core.Application.Abstractions;
+using Core.Infrastructure.Integrations;
 using Core.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -13,6 +14,8 @@ public static class DependencyInjection
         services.AddSingleton<ICoreSettingsStore, JsonCoreSettingsStore>();
         services.AddSingleton<IImportBatchStore, JsonImportBatchStore>();
         services.AddSingleton<ISefazGtinCertificateStore, FileSefazGtinCertificateStore>();
+        services.AddScoped<IOneCoreClient, OneCoreClient>();
+        services.AddSingleton<IRemoteEngineJobClient, RemoteEngineJobClient>();
         return services;
     }
 }
