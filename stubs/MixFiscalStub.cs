@@ -8,7 +8,7 @@ namespace Stubs;
 
 public static class MixFiscalStub
 {
-    public static void Map(WebApplication app)
+    public static void MapMixFiscalStub(this WebApplication app)
     {
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mixfiscal-products.json")))!;
         var tokens = data["tokens"]!.AsArray().ToDictionary(item => (string)item!["token"]!, item => (bool)item!["consultaApi"]!);

@@ -1,6 +1,7 @@
 using Core.Application.Abstractions;
 using Core.Infrastructure.Gestores;
 using Core.Infrastructure.MixFiscal;
+using Core.Infrastructure.Integrations;
 using Core.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -19,6 +20,8 @@ public static class DependencyInjection
         services.AddSingleton<IGestoresSequenceService, GestoresSequenceService>();
         services.AddSingleton<IGestoresProductRepository, GestoresProductRepository>();
         services.AddSingleton<IGestoresImportRepository, GestoresImportRepository>();
+        services.AddScoped<IOneCoreClient, OneCoreClient>();
+        services.AddSingleton<IRemoteEngineJobClient, RemoteEngineJobClient>();
         return services;
     }
 }
