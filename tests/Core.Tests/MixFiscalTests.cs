@@ -14,7 +14,7 @@ public sealed class MixFiscalTests
     private static ProductLookupRequest Query(string query) => new() { Query = query, Branch = 1 };
 
     [Fact]
-    public async Task Lookup_KnownBarcode_AnswersItsFiscalData()
+    public async Task LookupKnownBarcodeAnswersItsFiscalData()
     {
         var product = await Service().LookupAsync(Query("7898024410126"), CancellationToken.None);
 
@@ -29,13 +29,13 @@ public sealed class MixFiscalTests
     }
 
     [Fact]
-    public async Task Lookup_UnknownBarcode_AnswersNull()
+    public async Task LookupUnknownBarcodeAnswersNull()
     {
         Assert.Null(await Service().LookupAsync(Query("7890000000017"), CancellationToken.None));
     }
 
     [Fact]
-    public async Task Search_MatchesEveryWordIgnoringCaseAndAccents()
+    public async Task SearchMatchesEveryWordIgnoringCaseAndAccents()
     {
         var service = Service();
 
@@ -49,7 +49,7 @@ public sealed class MixFiscalTests
     }
 
     [Fact]
-    public async Task Search_EmptyOrTooLongQuery_IsRefused()
+    public async Task SearchEmptyOrTooLongQueryIsRefused()
     {
         var service = Service();
 
@@ -58,14 +58,14 @@ public sealed class MixFiscalTests
     }
 
     [Fact]
-    public async Task Lookup_WithoutToken_Fails()
+    public async Task LookupWithoutTokenFails()
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Service("").LookupAsync(Query("7893500018353"), CancellationToken.None));
         Assert.Equal("Token MixFiscal nao configurado.", error.Message);
     }
 
     [Fact]
-    public async Task Lookup_TokenRefusedByMixFiscal_Fails()
+    public async Task LookupTokenRefusedByMixFiscalFails()
     {
         var noApi = await Assert.ThrowsAsync<InvalidOperationException>(() => Service("mix-token-sem-api").LookupAsync(Query("7893500018353"), CancellationToken.None));
         Assert.Contains("consulta_api_desabilitada", noApi.Message);

@@ -25,7 +25,7 @@ public sealed class OneTests
     }
 
     [Fact]
-    public async Task Login_of_a_common_user_is_refused_for_the_licence()
+    public async Task LoginOfACommonUserIsRefusedForTheLicence()
     {
         using var services = CoreServices.Build();
         var result = await services.GetRequiredService<CoreOneAccessService>().LoginAsync(Common, default);
@@ -35,7 +35,7 @@ public sealed class OneTests
     }
 
     [Fact]
-    public async Task Staff_login_asks_for_2fa_and_a_wrong_password_is_refused_with_ones_message()
+    public async Task StaffLoginAsksFor2faAndAWrongPasswordIsRefusedWithOnesMessage()
     {
         using var services = CoreServices.Build();
         var access = services.GetRequiredService<CoreOneAccessService>();
@@ -52,7 +52,7 @@ public sealed class OneTests
     }
 
     [Fact]
-    public async Task Context_picks_one_of_the_users_business_groups_and_current_access_stays_refused()
+    public async Task ContextPicksOneOfTheUsersBusinessGroupsAndCurrentAccessStaysRefused()
     {
         using var services = CoreServices.Build();
         var token = await SignInStaffAsync(services);
@@ -74,7 +74,7 @@ public sealed class OneTests
     }
 
     [Fact]
-    public async Task Catalog_keeps_only_executable_query_sets_and_a_query_without_checksum_is_refused()
+    public async Task CatalogKeepsOnlyExecutableQuerySetsAndAQueryWithoutChecksumIsRefused()
     {
         using var services = CoreServices.Build();
         var token = await SignInStaffAsync(services);
@@ -92,7 +92,7 @@ public sealed class OneTests
     }
 
     [Fact]
-    public async Task A_server_error_of_one_recommends_a_retry()
+    public async Task AServerErrorOfOneRecommendsARetry()
     {
         var client = new OneCoreClient(new FixedAnswer(HttpStatusCode.ServiceUnavailable, """{"error":"One em manutencao."}"""), new OneContextRequest());
 

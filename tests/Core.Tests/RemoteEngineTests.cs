@@ -27,7 +27,7 @@ public sealed class RemoteEngineTests
     }
 
     [Fact]
-    public async Task An_unsupported_capability_and_a_legacy_preview_without_published_query_are_refused()
+    public async Task AnUnsupportedCapabilityAndALegacyPreviewWithoutPublishedQueryAreRefused()
     {
         using var services = CoreServices.Build();
         var migration = services.GetRequiredService<MigrationCatalogService>();
@@ -41,7 +41,7 @@ public sealed class RemoteEngineTests
     }
 
     [Fact]
-    public async Task A_job_no_store_engine_runs_gets_a_one_ticket_and_is_still_pending_when_the_wait_runs_out()
+    public async Task AJobNoStoreEngineRunsGetsAOneTicketAndIsStillPendingWhenTheWaitRunsOut()
     {
         using var services = CoreServices.Build();
         var token = await OneTests.SignInStaffAsync(services);
@@ -55,7 +55,7 @@ public sealed class RemoteEngineTests
     }
 
     [Fact]
-    public async Task A_preview_job_is_submitted_only_for_a_valid_query_and_its_result_with_the_job_ticket_makes_one_batch()
+    public async Task APreviewJobIsSubmittedOnlyForAValidQueryAndItsResultWithTheJobTicketMakesOneBatch()
     {
         using var services = CoreServices.Build();
         var token = await OneTests.SignInStaffAsync(services);
@@ -94,9 +94,8 @@ public sealed class RemoteEngineTests
         Assert.Equal((false, "contract_mismatch"), (mismatch.Accepted, mismatch.Status));
     }
 
-    // The lookup half passes once the MixFiscal and Gestores parts are merged (the CORE's lookup needs both).
     [Fact]
-    public async Task A_job_naming_a_core_endpoint_ends_with_the_cores_answer()
+    public async Task AJobNamingACoreEndpointEndsWithTheCoresAnswer()
     {
         using var services = CoreServices.Build();
         var token = await OneTests.SignInStaffAsync(services);
@@ -107,7 +106,8 @@ public sealed class RemoteEngineTests
         Assert.Equal(("failed", "CORE da loja respondeu HTTP 403."), (local.Status, local.Message));
 
         var lookup = await migration.SubmitRemoteJobAndWaitAsync(token, Job(MigrationCatalogService.GestoresProductLookupCapability,
-            new { endpoint = "/api/products/lookup", body = new { query = "7891000100103" } }), CoreServices.Staff, TimeSpan.FromSeconds(10), default);
-        Assert.Equal(("completed", JsonValueKind.Object), (lookup.Status, lookup.Result?.ValueKind));
+            new { endpoint = "/api/products/lookup", body = new { query = "7893500018353" } }), CoreServices.Staff, TimeSpan.FromSeconds(10), default);
+        Assert.Equal("completed", lookup.Status);
+        Assert.Equal("ARROZ BRANCO TIPO 1 TIO JOAO 5KG", lookup.Result!.Value.GetProperty("description").GetString());
     }
 }

@@ -25,7 +25,7 @@ public sealed record RemoteEngineJobRequest
     public string? QueryChecksum { get; init; }
     public string? DatabaseType { get; init; }
     public string? ImportType { get; init; }
-    public JsonElement Payload { get; init; }
+    public JsonElement? Payload { get; init; }
     public DateTimeOffset? ExpiresAt { get; init; }
 }
 
