@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Core.Infrastructure.Persistence;
 
 namespace Core.Api;
 
@@ -26,16 +27,13 @@ public static class CoreHttpsBootstrap
         }
 
         var port = configuration.GetValue("CoreHttps:Port", 5443);
-        var dataPath = configuration["Core:DataPath"];
-        var folder = Path.GetFullPath(Path.Combine(environment.ContentRootPath, string.IsNullOrWhiteSpace(dataPath) ? "data" : dataPath));
-        Directory.CreateDirectory(folder);
-        var certificatePath = Path.Combine(folder, "core-https.pfx");
+        var certificatePath = new CoreDataPath(configuration, environment).File("core-https.pfx");
+        var addresses = LocalAddresses();
         if (!File.Exists(certificatePath))
         {
-            File.WriteAllBytes(certificatePath, CreateSelfSignedCertificate());
+            File.WriteAllBytes(certificatePath, CreateSelfSignedCertificate(addresses));
         }
 
-        var addresses = LocalAddresses();
         return new CoreHttpsBootstrapResult
         {
             Enabled = true,
@@ -46,14 +44,14 @@ public static class CoreHttpsBootstrap
         };
     }
 
-    private static byte[] CreateSelfSignedCertificate()
+    private static byte[] CreateSelfSignedCertificate(IReadOnlyList<IPAddress> addresses)
     {
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=Garrobex CORE", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
         names.AddDnsName(Dns.GetHostName());
-        foreach (var address in LocalAddresses())
+        foreach (var address in addresses)
         {
             names.AddIpAddress(address);
         }

@@ -19,7 +19,7 @@ public sealed class ProductFiscalReviewService
 
     public async Task<object> ListPendingAsync(string batchId, CancellationToken cancellationToken)
     {
-        var pending = await LoadPendingAsync(batchId, cancellationToken);
+        var pending = PendingRows(await LoadProductsBatchAsync(batchId, cancellationToken));
         return new
         {
             batchId,
@@ -52,9 +52,6 @@ public sealed class ProductFiscalReviewService
             }
         };
     }
-
-    private async Task<IReadOnlyList<PendingRow>> LoadPendingAsync(string batchId, CancellationToken cancellationToken) =>
-        PendingRows(await LoadProductsBatchAsync(batchId, cancellationToken));
 
     private async Task<ImportBatchRecord> LoadProductsBatchAsync(string batchId, CancellationToken cancellationToken)
     {
