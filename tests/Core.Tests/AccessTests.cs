@@ -72,12 +72,13 @@ public sealed class AccessTests
     public void SqlValidatorAcceptsSelectsAndRefusesEachForbiddenConstruction()
     {
         var validator = new SqlSelectOnlyValidator();
-        Assert.True(validator.Validate("WITH p AS (SELECT codigo FROM produto) SELECT * FROM p WHERE nome <> 'drop; delete' -- update\n").IsValid);
+        Assert.True(validator.Validate("WITH p AS (SELECT codigo FROM produto) SELECT * FROM p WHERE nome <> 'drop; delete' /* alter */ -- update\n").IsValid);
 
         Assert.Equal(["SQL vazio."], validator.Validate(" ").Issues);
         Assert.Contains("A query precisa iniciar com SELECT ou WITH.", validator.Validate("UPDATE produto SET preco = 0").Issues);
         Assert.Contains("A query nao pode conter multiplas instrucoes nem ponto e virgula.", validator.Validate("SELECT 1; SELECT 2").Issues);
         Assert.Equal(["Comando nao permitido em query de migracao: INTO."], validator.Validate("SELECT * INTO copia FROM produto").Issues);
         Assert.Equal(["Construcao nao permitida em query de migracao: pg_sleep(."], validator.Validate("SELECT pg_sleep(5)").Issues);
+        Assert.Equal(["Comando nao permitido em query de migracao: DROP."], validator.Validate("SELECT codigo FROM produto /*!50000 DROP TABLE produto */").Issues);
     }
 }

@@ -114,17 +114,19 @@ public sealed class GestoresTests
     }
 
     [Fact]
-    public async Task PackagesOfAProductThatDoesNotExistAreReported()
+    public async Task PackagesOfAProductThatDoesNotExistOrThatTheErpRefusesAreReported()
     {
         var services = CoreServices.Build();
         var barcode = NewBarcode();
         var product = await Register(services.GetRequiredService<ProductRegistrationService>(), barcode);
-        var batch = await CreateBatch(services, "productPackages", $"productCode;productBarcode;unit;conversionFactor\n;{barcode};CX;12\n99999999;;FD;6\n");
+        var batch = await CreateBatch(services, "productPackages", $"productCode;productBarcode;unit;conversionFactor\n;{barcode};CX;12\n;{barcode};FD;12345678901\n99999999;;FD;6\n");
 
         var result = await services.GetRequiredService<ImportBatchCommitService>().CommitAsync(batch.BatchId, 1, CoreServices.Staff, Ct);
 
         Assert.Equal(1, result.WrittenRows);
-        Assert.Contains("99999999", Assert.Single(result.FailedRows));
+        Assert.Equal(2, result.FailedRows.Count);
+        Assert.Contains("Item 2 do lote recusado pelo Gestores", result.FailedRows[0]);
+        Assert.Contains("99999999", result.FailedRows[1]);
         Assert.Equal("CX 12.0000", await Scalar($"SELECT unidade || ' ' || fator_conversao FROM cad_produto_embalagem WHERE cod_produto = {product.ProductId}"));
     }
 

@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using Core.Api;
 using Core.Application.Abstractions;
 using Core.Domain.Settings;
+using Core.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,6 +41,7 @@ public sealed class LocalDataTests
         Assert.False((await store.GetStatusAsync(CancellationToken.None)).Configured);
 
         await store.SaveAsync("a1.pfx", pfx, "senha-a1", CancellationToken.None);
+        Assert.DoesNotContain("senha-a1", File.ReadAllText(services.GetRequiredService<CoreDataPath>().File("sefaz-gtin-certificate.json")));
         var status = await store.GetStatusAsync(CancellationToken.None);
         Assert.Equal((true, "a1.pfx", "CN=LOJA TESTE:11222333000181"), (status.Configured, status.FileName, status.Subject));
 

@@ -32,6 +32,10 @@ public sealed class OneTests
 
         Assert.False(result.Validation.Allowed);
         Assert.Contains(result.Validation.Messages, message => message.Contains("Produto CORE nao licenciado"));
+
+        // The user's core:gestores:write stands for import commits, not for every permission.
+        var settingsWrite = await services.GetRequiredService<CoreWriteAuthorizationService>().AuthorizeCoreAccessAsync(result.Response.AccessToken, "core:settings:write", default);
+        Assert.Contains("Usuario One sem permissao funcional 'core:settings:write'.", settingsWrite.Messages);
     }
 
     [Fact]
@@ -49,6 +53,11 @@ public sealed class OneTests
         Assert.True(verified.Response.User!.TwoFactorVerified);
         Assert.False(verified.Validation.RequiresTwoFactor);
         Assert.Contains(verified.Validation.Messages, message => message.Contains("Produto CORE nao licenciado"));
+
+        // A staff user One signs in without a 2FA step stays verified when the current access is read again.
+        var withoutCode = await access.LoginAsync(new() { Email = "suporte@garrobex.example", Password = "suporte-senha" }, default);
+        Assert.False(withoutCode.Validation.RequiresTwoFactor);
+        Assert.False((await access.GetCurrentAccessAsync(withoutCode.Response.AccessToken!, default)).RequiresTwoFactor);
     }
 
     [Fact]

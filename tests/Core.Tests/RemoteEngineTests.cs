@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Core.Application.Abstractions;
 using Core.Application.Migration;
 using Core.Domain.Migration;
 using Core.Domain.RemoteEngine;
@@ -80,7 +81,7 @@ public sealed class RemoteEngineTests
             DatabaseType = query.DatabaseType,
             ImportType = query.ImportType,
             Rows = JsonSerializer.Deserialize<List<Dictionary<string, JsonElement>>>(
-                """[{"cod_barra":"7891000100103","descricao":"Cafe torrado 500g","preco_venda":19.9,"ncm":"09012100"}]""")!
+                """[{"cod_barra":"7891000100103","descricao":"Cafe torrado 500g","preco_venda":19.9,"estoque":1.500,"ncm":"09012100"}]""")!
         };
         var results = services.GetRequiredService<DatabaseImportPreviewResultService>();
         var unknown = await results.AcceptPreviewResultAsync("tkt_desconhecido", submitted.JobId, callback, default);
@@ -88,6 +89,8 @@ public sealed class RemoteEngineTests
 
         var batch = await results.AcceptPreviewResultAsync(ticket, submitted.JobId, callback, default);
         Assert.True(batch.Accepted, batch.Message);
+        var product = (await services.GetRequiredService<IImportBatchStore>().GetAsync(batch.BatchId, default))!.Preview.GetProperty("products")[0];
+        Assert.Equal((19.9m, 1.5m), (product.GetProperty("price").GetDecimal(), product.GetProperty("stockQuantity").GetDecimal()));
         var again = await results.AcceptPreviewResultAsync(ticket, submitted.JobId, callback, default);
         Assert.Equal((true, batch.BatchId, "Resultado do job ja havia sido convertido em lote de preview."), (again.Accepted, again.BatchId, again.Message));
         var mismatch = await results.AcceptPreviewResultAsync(ticket, submitted.JobId, callback with { QueryChecksum = "sha256:outro" }, default);

@@ -546,6 +546,11 @@ app.MapPost("/api/products/lookup", async (HttpContext context, ProductLookupReq
         }
     }
 
+    if (context.Connection.RemoteIpAddress is null || !System.Net.IPAddress.IsLoopback(context.Connection.RemoteIpAddress))
+    {
+        return Results.Unauthorized();
+    }
+
     var localProduct = await service.LookupAsync(request, cancellationToken);
     if (localProduct is not null)
     {
@@ -1472,7 +1477,9 @@ static string BuildLocalConnectionUnavailableMessage(Exception ex)
 
 static bool IsLocalDesktopJob(HttpContext context)
 {
-    return context.Request.Headers.TryGetValue("X-Core-Remote-Job", out var value) &&
+    return context.Connection.RemoteIpAddress is not null &&
+           System.Net.IPAddress.IsLoopback(context.Connection.RemoteIpAddress) &&
+           context.Request.Headers.TryGetValue("X-Core-Remote-Job", out var value) &&
            string.Equals(value.ToString(), "true", StringComparison.OrdinalIgnoreCase);
 }
 

@@ -3,6 +3,7 @@ using Core.Infrastructure.Gestores;
 using Core.Infrastructure.MixFiscal;
 using Core.Infrastructure.Integrations;
 using Core.Infrastructure.Persistence;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Core.Infrastructure;
@@ -12,6 +13,7 @@ public static class DependencyInjection
     public static IServiceCollection AddCoreInfrastructure(this IServiceCollection services)
     {
         services.AddHttpClient();
+        services.AddDataProtection();
         services.AddSingleton<CoreDataPath>();
         services.AddSingleton<ICoreSettingsStore, JsonCoreSettingsStore>();
         services.AddSingleton<IImportBatchStore, JsonImportBatchStore>();

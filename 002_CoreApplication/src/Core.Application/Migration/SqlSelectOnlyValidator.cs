@@ -98,7 +98,8 @@ public sealed class SqlSelectOnlyValidator
                 continue;
             }
 
-            if (current == '/' && next == '*')
+            // MySQL runs the body of /*! ... */ comments: they stay visible to the checks.
+            if (current == '/' && next == '*' && (i + 2 >= sql.Length || sql[i + 2] != '!'))
             {
                 output.Append(' ');
                 i += 2;

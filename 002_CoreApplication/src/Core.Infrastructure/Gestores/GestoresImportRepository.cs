@@ -83,8 +83,18 @@ public sealed class GestoresImportRepository : IGestoresImportRepository
             var written = new List<string>();
             foreach (var row in rows)
             {
-                var (ok, message) = await write(connection, transaction, row);
-                (ok ? written : refused).Add(message);
+                // Each row behind its own savepoint: a row the database refuses is undone alone.
+                await transaction.SaveAsync("linha", cancellationToken);
+                try
+                {
+                    var (ok, message) = await write(connection, transaction, row);
+                    (ok ? written : refused).Add(message);
+                }
+                catch (PostgresException ex) when (ex.SqlState[..2] is "22" or "23")
+                {
+                    await transaction.RollbackAsync("linha", cancellationToken);
+                    refused.Add($"Item {written.Count + refused.Count + 1} do lote recusado pelo Gestores: {ex.MessageText}");
+                }
             }
 
             await transaction.CommitAsync(cancellationToken);

@@ -61,7 +61,16 @@ public sealed class MixFiscalConsultaClient : IMixFiscalConsultaClient
 
         if (!response.IsSuccessStatusCode)
         {
-            var error = await response.Content.ReadFromJsonAsync<MixFiscalError>(JsonOptions, cancellationToken);
+            MixFiscalError? error = null;
+            try
+            {
+                error = await response.Content.ReadFromJsonAsync<MixFiscalError>(JsonOptions, cancellationToken);
+            }
+            catch (JsonException)
+            {
+                // An error page or an empty body: the status alone is reported.
+            }
+
             throw new InvalidOperationException($"MixFiscal recusou a consulta ({(int)response.StatusCode}): {error?.Error} {error?.Message}".TrimEnd());
         }
 

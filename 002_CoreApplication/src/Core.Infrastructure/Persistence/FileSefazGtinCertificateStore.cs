@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Domain.Settings;
+using Microsoft.AspNetCore.DataProtection;
 
 namespace Core.Infrastructure.Persistence;
 
@@ -10,9 +11,11 @@ public sealed class FileSefazGtinCertificateStore : ISefazGtinCertificateStore
 {
     private readonly string _certificatePath;
     private readonly string _metadataPath;
+    private readonly IDataProtector _passwordProtector;
 
-    public FileSefazGtinCertificateStore(CoreDataPath dataPath)
+    public FileSefazGtinCertificateStore(CoreDataPath dataPath, IDataProtectionProvider dataProtection)
     {
+        _passwordProtector = dataProtection.CreateProtector("Core.SefazGtinCertificate.Password");
         _certificatePath = dataPath.File("sefaz-gtin-certificate.pfx");
         _metadataPath = dataPath.File("sefaz-gtin-certificate.json");
     }
@@ -26,7 +29,7 @@ public sealed class FileSefazGtinCertificateStore : ISefazGtinCertificateStore
 
         var metadata = JsonSerializer.Deserialize<CertificateMetadata>(await File.ReadAllTextAsync(_metadataPath, cancellationToken))
             ?? throw new InvalidOperationException("Dados do certificado A1 ilegiveis.");
-        using var certificate = Load(await File.ReadAllBytesAsync(_certificatePath, cancellationToken), metadata.Password);
+        using var certificate = Load(await File.ReadAllBytesAsync(_certificatePath, cancellationToken), _passwordProtector.Unprotect(metadata.Password));
         return BuildStatus(metadata.FileName, certificate, "Certificado A1 configurado.");
     }
 
@@ -34,7 +37,7 @@ public sealed class FileSefazGtinCertificateStore : ISefazGtinCertificateStore
     {
         using var certificate = Load(certificateBytes, password);
         await File.WriteAllBytesAsync(_certificatePath, certificateBytes, cancellationToken);
-        await File.WriteAllTextAsync(_metadataPath, JsonSerializer.Serialize(new CertificateMetadata(fileName, password)), cancellationToken);
+        await File.WriteAllTextAsync(_metadataPath, JsonSerializer.Serialize(new CertificateMetadata(fileName, _passwordProtector.Protect(password))), cancellationToken);
         return BuildStatus(fileName, certificate, "Certificado A1 salvo.");
     }
 
@@ -67,5 +70,6 @@ public sealed class FileSefazGtinCertificateStore : ISefazGtinCertificateStore
             Message = message
         };
 
+    // Password: protected by ASP.NET Core Data Protection, whose keys live outside the data folder.
     private sealed record CertificateMetadata(string FileName, string Password);
 }

@@ -429,7 +429,7 @@ public sealed class DatabaseImportPreviewResultService
     private static string JsonToString(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.String => value.GetString() ?? string.Empty,
-        JsonValueKind.Number => value.GetRawText(),
+        JsonValueKind.Number => value.GetRawText().Replace('.', ','), // a JSON number's point is decimal, never a thousands separator
         JsonValueKind.True => "true",
         JsonValueKind.False => "false",
         JsonValueKind.Null or JsonValueKind.Undefined => string.Empty,

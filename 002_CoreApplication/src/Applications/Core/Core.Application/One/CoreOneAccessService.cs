@@ -47,6 +47,7 @@ public sealed class CoreOneAccessService
         var licensedApps = await oneClient.GetLicensedAppsAsync(settings.One, bearerToken, cancellationToken);
         var response = new OneAuthResponse
         {
+            AccessToken = bearerToken,
             User = user,
             LicensedApps = licensedApps,
             RequiresTwoFactor = user.RequiresTwoFactor,

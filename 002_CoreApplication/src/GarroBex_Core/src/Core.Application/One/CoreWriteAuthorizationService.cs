@@ -122,7 +122,7 @@ public sealed class CoreWriteAuthorizationService
         var hasPermission =
             string.IsNullOrWhiteSpace(permission) ||
             HasPermission(permissions, permission) ||
-            HasPermission(permissions, "core:gestores:write") ||
+            (permission is "core:imports:commit" or "core:fiscal-review:apply" && HasPermission(permissions, "core:gestores:write")) ||
             HasPermission(permissions, "core:*") ||
             HasPermission(permissions, ResolvePermissionGroup(permission));
 
