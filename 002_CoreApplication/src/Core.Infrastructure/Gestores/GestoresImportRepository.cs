@@ -83,7 +83,7 @@ public sealed class GestoresImportRepository : IGestoresImportRepository
             var written = new List<string>();
             foreach (var row in rows)
             {
-                // Each row behind its own savepoint: a row the database refuses is undone alone.
+                // Each row behind its own savepoint, released after it so they don't nest: a row the database refuses is undone alone.
                 await transaction.SaveAsync("linha", cancellationToken);
                 try
                 {
@@ -95,6 +95,8 @@ public sealed class GestoresImportRepository : IGestoresImportRepository
                     await transaction.RollbackAsync("linha", cancellationToken);
                     refused.Add($"Item {written.Count + refused.Count + 1} do lote recusado pelo Gestores: {ex.MessageText}");
                 }
+
+                await transaction.ReleaseAsync("linha", cancellationToken);
             }
 
             await transaction.CommitAsync(cancellationToken);
