@@ -192,7 +192,7 @@ app.MapGet("/api/health", () => Results.Ok(new
 
 app.MapGet("/api/settings", async (HttpContext context, ICoreSettingsStore store, CoreWriteAuthorizationService authorization, CancellationToken cancellationToken) =>
 {
-    var authUnauthorized = await RequireCoreAccessAsync(context, authorization, "core:settings:read", cancellationToken);
+    var authUnauthorized = await RequireStaffAccessAsync(context, authorization, "core:settings:read", cancellationToken);
     if (authUnauthorized is not null)
     {
         return authUnauthorized;
@@ -246,7 +246,7 @@ app.MapGet("/api/one/access-context", async (HttpContext context, CoreOneAccessS
 
 app.MapGet("/api/settings/sefaz-gtin-certificate", async (HttpContext context, CoreWriteAuthorizationService authorization, ISefazGtinCertificateStore certificateStore, CancellationToken cancellationToken) =>
 {
-    var authUnauthorized = await RequireCoreAccessAsync(context, authorization, "core:settings:read", cancellationToken);
+    var authUnauthorized = await RequireStaffAccessAsync(context, authorization, "core:settings:read", cancellationToken);
     if (authUnauthorized is not null)
     {
         return authUnauthorized;
@@ -264,7 +264,7 @@ app.MapPost("/api/settings/sefaz-gtin-certificate", async (
     ISefazGtinCertificateStore certificateStore,
     CancellationToken cancellationToken) =>
 {
-    var authUnauthorized = await RequireCoreAccessAsync(context, authorization, "core:settings:write", cancellationToken);
+    var authUnauthorized = await RequireStaffAccessAsync(context, authorization, "core:settings:write", cancellationToken);
     if (authUnauthorized is not null)
     {
         return authUnauthorized;
@@ -279,7 +279,7 @@ app.MapPost("/api/settings/sefaz-gtin-certificate", async (
 
 app.MapDelete("/api/settings/sefaz-gtin-certificate", async (HttpContext context, CoreWriteAuthorizationService authorization, ISefazGtinCertificateStore certificateStore, CancellationToken cancellationToken) =>
 {
-    var authUnauthorized = await RequireCoreAccessAsync(context, authorization, "core:settings:write", cancellationToken);
+    var authUnauthorized = await RequireStaffAccessAsync(context, authorization, "core:settings:write", cancellationToken);
     if (authUnauthorized is not null)
     {
         return authUnauthorized;
@@ -291,7 +291,7 @@ app.MapDelete("/api/settings/sefaz-gtin-certificate", async (HttpContext context
 
 app.MapPut("/api/settings", async (HttpContext context, CoreSettings settings, ICoreSettingsStore store, CoreWriteAuthorizationService authorization, CancellationToken cancellationToken) =>
 {
-    var authUnauthorized = await RequireCoreAccessAsync(context, authorization, "core:settings:write", cancellationToken);
+    var authUnauthorized = await RequireStaffAccessAsync(context, authorization, "core:settings:write", cancellationToken);
     if (authUnauthorized is not null)
     {
         return authUnauthorized;
@@ -657,7 +657,7 @@ app.MapPost("/api/local/gestores/brands", async (ProductRegistrationService serv
 
 app.MapPost("/api/imports/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -675,7 +675,7 @@ app.MapPost("/api/imports/csv/preview", async (HttpContext context, IFormFile fi
 
 app.MapPost("/api/imports/products/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -693,7 +693,7 @@ app.MapPost("/api/imports/products/csv/preview", async (HttpContext context, IFo
 
 app.MapPost("/api/imports/customers/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -711,7 +711,7 @@ app.MapPost("/api/imports/customers/csv/preview", async (HttpContext context, IF
 
 app.MapPost("/api/imports/suppliers/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -729,7 +729,7 @@ app.MapPost("/api/imports/suppliers/csv/preview", async (HttpContext context, IF
 
 app.MapPost("/api/imports/payables/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -747,7 +747,7 @@ app.MapPost("/api/imports/payables/csv/preview", async (HttpContext context, IFo
 
 app.MapPost("/api/imports/receivables/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -765,7 +765,7 @@ app.MapPost("/api/imports/receivables/csv/preview", async (HttpContext context, 
 
 app.MapPost("/api/imports/product-packages/csv/preview", async (HttpContext context, IFormFile file, CoreWriteAuthorizationService authorization, CsvImportService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:imports:preview", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -1093,7 +1093,7 @@ app.MapGet("/api/migration/catalog", async (HttpContext context, [Microsoft.AspN
 
 app.MapGet("/api/migration/query-sets/{querySetId}/versions/{version:int}", async (HttpContext context, string querySetId, int version, CoreWriteAuthorizationService authorization, MigrationCatalogService service, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:migration:catalog", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:migration:catalog", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -1105,7 +1105,7 @@ app.MapGet("/api/migration/query-sets/{querySetId}/versions/{version:int}", asyn
 
 app.MapPost("/api/migration/sql/validate", async (HttpContext context, SqlValidationRequest request, CoreWriteAuthorizationService authorization, SqlSelectOnlyValidator validator, CancellationToken cancellationToken) =>
 {
-    var unauthorized = await RequireCoreAccessAsync(context, authorization, "core:migration:catalog", cancellationToken);
+    var unauthorized = await RequireStaffAccessAsync(context, authorization, "core:migration:catalog", cancellationToken);
     if (unauthorized is not null)
     {
         return unauthorized;
@@ -1209,7 +1209,7 @@ static object LookupNotFoundPayload() =>
         error = "Produto nao encontrado na MixFiscal. Confira o codigo de barras ou preencha o cadastro manualmente."
     };
 
-static async Task<IResult?> RequireCoreAccessAsync(
+static async Task<IResult?> RequireStaffAccessAsync(
     HttpContext context,
     CoreWriteAuthorizationService authorization,
     string permission,

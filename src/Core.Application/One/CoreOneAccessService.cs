@@ -482,10 +482,8 @@ public sealed class CoreOneAccessService
 
     private static string ResolveGestoresLogin(OneUserInfo? user, OneErpContext context, bool isStaff)
     {
-        var contextLogin = context.GestoresLogin;
-        var userLogin = user?.GestoresLogin;
-        var normalizedContextLogin = contextLogin?.Trim();
-        var normalizedUserLogin = userLogin?.Trim();
+        var normalizedContextLogin = context.GestoresLogin?.Trim();
+        var normalizedUserLogin = user?.GestoresLogin?.Trim();
         var login = !string.IsNullOrWhiteSpace(normalizedContextLogin)
             ? normalizedContextLogin
             : normalizedUserLogin ?? string.Empty;

@@ -363,12 +363,11 @@ public sealed class CoreWriteAuthorizationService
     private static IReadOnlyList<int> ResolveAuthorizedStoreIds(OneUserInfo user, IReadOnlyList<OneLicensedApp> apps, string productCode)
     {
         var context = user.ErpContext;
-        var authorizedStoreIds = (context?.AuthorizedStoreIds.Count > 0 ? context.AuthorizedStoreIds : user.AuthorizedStoreIds)
+        return (context?.AuthorizedStoreIds.Count > 0 ? context.AuthorizedStoreIds : user.AuthorizedStoreIds)
             .Concat(ResolveLicensedStores(apps, productCode).Select(store => store.StoreId))
             .Where(storeId => storeId > 0)
-            .Distinct();
-
-        return authorizedStoreIds.ToArray();
+            .Distinct()
+            .ToArray();
     }
 
     private static IReadOnlyList<int> ResolveOperationalStoreIds(OneUserInfo user, IReadOnlyList<OneLicensedApp> apps, string productCode)
