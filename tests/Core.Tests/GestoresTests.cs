@@ -59,7 +59,7 @@ public sealed class GestoresTests
 
         Assert.True(result.Success, result.Message);
         Assert.False(await products.IsBarcodeAvailableAsync(availability, Ct));
-        var found = await services.GetRequiredService<IGestoresProductRepository>().FindProductAsync(new() { ConnectionString = Erp }, barcode, Ct);
+        var found = await services.GetRequiredService<IGestoresProductRepository>().FindProductAsync(new() { ConnectionString = GestoresConnectionString }, barcode, Ct);
         Assert.True(found.Exists);
         Assert.Equal(result.ProductId, found.ProductId);
         Assert.Equal("NESTLE|ICMS CST 060|PIS/COFINS CST 04|teste", await Scalar(
@@ -142,7 +142,7 @@ public sealed class GestoresTests
         Assert.Contains("Gestores", error.Message);
     }
 
-    private static string Erp => Environment.GetEnvironmentVariable("Core__Gestores__ConnectionString")!;
+    private static string GestoresConnectionString => Environment.GetEnvironmentVariable("Core__Gestores__ConnectionString")!;
 
     private static string NewBarcode() => "789" + Random.Shared.NextInt64(1_000_000_000L, 9_999_999_999L);
 
@@ -166,14 +166,14 @@ public sealed class GestoresTests
     private static async Task<ImportBatchRecord> CreateBatch(IServiceProvider services, string kind, string csv, bool confirm = true)
     {
         var batches = services.GetRequiredService<ImportBatchService>();
-        var actor = new ImportBatchActor { OneUserId = CoreServices.Staff.OneUserId, BranchId = 1, GestoresUserId = 7, GestoresLogin = "staff" };
+        var actor = new ImportBatchActor { OneUserId = CoreServices.Staff.OneUserId, BranchId = 1, GestoresUserId = CoreServices.Staff.GestoresUserId, GestoresLogin = CoreServices.Staff.GestoresLogin };
         var batch = await batches.CreateCsvPreviewAsync(new MemoryStream(Encoding.UTF8.GetBytes(csv)), kind, kind + ".csv", actor, Ct);
         return confirm ? await batches.MarkWaitingConfirmationAsync(batch.BatchId, CoreServices.Staff, Ct) : batch;
     }
 
     private static async Task<string?> Scalar(string sql)
     {
-        await using var connection = new NpgsqlConnection(Erp);
+        await using var connection = new NpgsqlConnection(GestoresConnectionString);
         await connection.OpenAsync(Ct);
         await using var command = new NpgsqlCommand(sql, connection);
         return (await command.ExecuteScalarAsync(Ct))?.ToString();

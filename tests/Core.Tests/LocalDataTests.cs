@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Hosting;
 
 namespace Core.Tests;
 
@@ -74,6 +75,6 @@ public sealed class LocalDataTests
         public string ApplicationName { get; set; } = "Core.Api";
         public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
         public string ContentRootPath { get; set; } = root;
-        public string EnvironmentName { get; set; } = "Production";
+        public string EnvironmentName { get; set; } = Environments.Production;
     }
 }

@@ -65,7 +65,7 @@ public sealed class MixFiscalTests
     }
 
     [Fact]
-    public async Task LookupTokenRefusedByMixFiscalFails()
+    public async Task LookupAndSearchWithTokenRefusedByMixFiscalFail()
     {
         var noApi = await Assert.ThrowsAsync<InvalidOperationException>(() => Service("mix-token-sem-api").LookupAsync(Query("7893500018353"), CancellationToken.None));
         Assert.Contains("consulta_api_desabilitada", noApi.Message);
